@@ -45,7 +45,7 @@ internal static class GameBridgeAdapter
         var source = File.ReadAllText(Path.Combine(
             AppContext.BaseDirectory, "Assets", "forged-space-bridge.user.js"), Encoding.UTF8);
         var wrapperStart = source.IndexOf("(() => {", StringComparison.Ordinal);
-        var bodyStart = source.IndexOf("'use strict';", wrapperStart, StringComparison.Ordinal);
+        var bodyStart = source.IndexOf("'use strict';", wrapperStart + 1, StringComparison.Ordinal);
         // The last "})();" is taken as the wrapper end, so any inner immediately invoked functions
         // stay in the body.
         var bodyEnd = source.LastIndexOf("})();", StringComparison.Ordinal);
@@ -62,7 +62,7 @@ internal static class GameBridgeAdapter
         var capabilities = ExtractCapabilityArray(bodyText);
 
         var sendStart = bodyText.IndexOf(SendMarker, StringComparison.Ordinal);
-        var sendEnd = bodyText.IndexOf(SendStateMarker, sendStart, StringComparison.Ordinal);
+        var sendEnd = bodyText.IndexOf(SendStateMarker, sendStart + 1, StringComparison.Ordinal);
         if (sendStart < 0 || sendEnd <= sendStart)
         {
             throw new InvalidDataException("Packaged bridge source has an unexpected send boundary.");
@@ -80,7 +80,7 @@ internal static class GameBridgeAdapter
         bodyText = bodyText[..sendStart] + replacement + "\n" + bodyText[sendEnd..];
 
         var pointerStart = bodyText.IndexOf(NativePointerMarker, StringComparison.Ordinal);
-        var pointerEnd = bodyText.IndexOf(NativePointerEndMarker, pointerStart, StringComparison.Ordinal);
+        var pointerEnd = bodyText.IndexOf(NativePointerEndMarker, pointerStart + 1, StringComparison.Ordinal);
         if (pointerStart < 0 || pointerEnd <= pointerStart)
         {
             throw new InvalidDataException("Packaged bridge source has an unexpected native pointer boundary.");
