@@ -18,8 +18,10 @@ public sealed class PageRun
 
     public IEnumerable<JsonElement> States => Sent("state").Select(message => message.GetProperty("state"));
 
-    public string? Error(string commandId) =>
-        Sent("command-result").Single(result => result.GetProperty("id").GetString() == commandId).GetProperty("error").GetString();
+    public JsonElement? Result(string commandId) =>
+        Sent("command-result").Where(result => result.GetProperty("id").GetString() == commandId).Cast<JsonElement?>().SingleOrDefault();
+
+    public string? Error(string commandId) => Result(commandId)?.GetProperty("error").GetString();
 }
 
 public class PageTests(PageRun run) : IClassFixture<PageRun>
@@ -47,7 +49,7 @@ public class PageTests(PageRun run) : IClassFixture<PageRun>
     {
         Assert.Equal("mining", run.Sent("native-input-request").First().GetProperty("purpose").GetString());
         Assert.Null(run.Error("clicked"));
-        Assert.True(run.Sent("command-result").First(result => result.GetProperty("id").GetString() == "clicked").GetProperty("ok").GetBoolean());
+        Assert.True(run.Result("clicked")?.GetProperty("ok").GetBoolean());
     }
 
     [Fact]
@@ -67,8 +69,7 @@ public class PageTests(PageRun run) : IClassFixture<PageRun>
     }
 
     [Fact]
-    public void DisconnectStopsCommands() =>
-        Assert.DoesNotContain(run.Sent("command-result"), result => result.GetProperty("id").GetString() == "after-disconnect");
+    public void DisconnectStopsCommands() => Assert.Null(run.Result("after-disconnect"));
 
     [Fact]
     public void OtherHostnamesGetNothing() => Assert.Empty(PageRun.Play("https://example.com/"));
